@@ -133,7 +133,8 @@ namespace PluginDTE.SymLink
                         foreach (ISolutionItem solutionItem in project.Items)
                             softlinkedFiles.AddRange(CollectVirtualFiles(path, solutionItem));
                     else
-                        Trace.TraceInformation("Project {0} in the external folder", project.Name);
+                        // TraceEvent, because Mono's TraceInformation drops the message.
+                        Trace.TraceEvent(TraceEventType.Information, 0, "Project {0} in the external folder", project.Name);
                 }
             }
             // ShowList reads the first entry, so it is called only with a non-empty list.

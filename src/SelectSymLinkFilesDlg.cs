@@ -69,6 +69,8 @@ namespace PluginDTE.SymLink
 
             lvFiles.Items.AddRange(items.ToArray());
             lvFiles.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
+            // Unchecked rows raise no ItemChecked, so OK would keep the previous list's state.
+            cbDisableForSolution_CheckedChanged(this, EventArgs.Empty);
 
             // Requires a non-empty array.
             Text = String.Join(" - ", new[] {"External Files", externalFiles[0].SolutionPath});
