@@ -63,6 +63,15 @@ namespace PluginDTE.SymLink.Tests
             return sln;
         }
 
+        // a.cs can be linked, b.cs's destination exists already, c.cs's target is missing.
+        private string WriteMixedSolution()
+        {
+            var sln = WriteSolution("a.cs", "b.cs", "c.cs");
+            File.WriteAllText(Destination("b.cs"), "");
+            File.Delete(Target("c.cs"));
+            return sln;
+        }
+
         private string Target(string name)
         {
             return Path.Combine(_root, "Shared", name);
@@ -158,10 +167,7 @@ namespace PluginDTE.SymLink.Tests
         public void J3_DialogShowsRowsModeless()
         {
             var (host, plugin) = Load();
-            var sln = WriteSolution("a.cs", "b.cs", "c.cs");
-            File.WriteAllText(Destination("b.cs"), "");
-            File.Delete(Target("c.cs"));
-            host.OpenSolution(sln);
+            host.OpenSolution(WriteMixedSolution());
 
             var dlg = plugin.SelectDialog;
             Assert.True(dlg.Visible);
@@ -180,9 +186,7 @@ namespace PluginDTE.SymLink.Tests
         public void CheckingRowsShowsErrorsAndOkFollowsTheChecks()
         {
             var (host, plugin) = Load();
-            var sln = WriteSolution("a.cs", "b.cs", "c.cs");
-            File.WriteAllText(Destination("b.cs"), "");
-            File.Delete(Target("c.cs"));
+            var sln = WriteMixedSolution();
             host.OpenSolution(sln);
             var dlg = plugin.SelectDialog;
             var rows = Rows(dlg).Items.Cast<ListViewItem>().ToArray();
