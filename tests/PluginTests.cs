@@ -149,7 +149,7 @@ namespace PluginDTE.SymLink.Tests
         [Fact]
         public void SkipsSolutionFoldersAndProjectsOutsideTheSolutionFolder()
         {
-            var (host, plugin) = Load();
+            var (host, _) = Load();
             var sln = WriteSolution();
             var outside = Path.Combine(_root, "Outside");
             Directory.CreateDirectory(outside);
@@ -305,7 +305,7 @@ namespace PluginDTE.SymLink.Tests
             Assert.False(File.Exists(Destination("a.cs")));
             host.OpenSolution(sln);
             Assert.False(DialogShown());
-            var (nextHost, nextPlugin) = Load();
+            var (nextHost, _) = Load();
             nextHost.OpenSolution(sln);
             Assert.False(DialogShown());
         }
