@@ -154,8 +154,8 @@ namespace PluginDTE.SymLink
                 HostAddIn.Plugins.Settings(this).SaveAssemblyParameters();
             }
 
-            // The first failed link throws and ends the loop, so later items are left unprocessed.
-            // The error is only traced.
+            // The first failed link or copy throws and ends the loop, so later items are left
+            // unprocessed. The error is only traced.
             try
             {
                 foreach (FileMappingItem item in e.SelectedItems)
@@ -184,6 +184,10 @@ namespace PluginDTE.SymLink
             catch (Win32Exception win32ex)
             {
                 Trace.TraceData(TraceEventType.Error, 1, win32ex);
+            }
+            catch (IOException ioex)
+            {
+                Trace.TraceData(TraceEventType.Error, 1, ioex);
             }
         }
 

@@ -242,7 +242,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J6_CopyAndExistingDestinationThrows()
+        public void J6_CopyAndExistingDestinationIsTraced()
         {
             var (host, plugin) = Load();
             var sln = WriteSolution("a.cs", "b.cs");
@@ -256,7 +256,8 @@ namespace PluginDTE.SymLink.Tests
 
             host.OpenSolution(sln);
             Rows(plugin.SelectDialog).Items[1].Checked = true;
-            Assert.Throws<IOException>(() => Ok(plugin.SelectDialog, ActionType.Copy));
+            Ok(plugin.SelectDialog, ActionType.Copy);
+            Assert.Contains("PluginDTE.SymLink Error: 1 : System.IO.IOException", _trace.ToString());
             Assert.Equal("old", File.ReadAllText(Destination("b.cs")));
         }
 
