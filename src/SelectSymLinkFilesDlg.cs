@@ -98,11 +98,12 @@ namespace PluginDTE.SymLink
 
         /// <summary>
         /// Cancels the close and hides the window, so the instance survives for the next solution.
-        /// Rows are cleared so ShowList starts empty.
+        /// Rows and Disable are cleared so ShowList starts empty for the next solution.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
             lvFiles.Items.Clear();
+            cbDisableForSolution.Checked = false;
 
             e.Cancel = true;
             Hide();
