@@ -129,9 +129,8 @@ namespace PluginDTE.SymLink
 
                     // Only projects inside the solution folder are scanned, since their items'
                     // link paths are made relative to it.
-                    if (projectPath.StartsWith(path))
-                        foreach (ISolutionItem solutionItem in project.Items)
-                            softlinkedFiles.AddRange(CollectVirtualFiles(path, solutionItem));
+                    if ((projectPath + Path.DirectorySeparatorChar).StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        softlinkedFiles.AddRange(CollectVirtualFiles(path, project.Items));
                     else
                         // TraceEvent, because Mono's TraceInformation drops the message.
                         Trace.TraceEvent(TraceEventType.Information, 0, "Project {0} in the external folder", project.Name);
@@ -195,28 +194,28 @@ namespace PluginDTE.SymLink
         /// Recurses through folders and returns project files whose path lies outside solutionPath.
         /// Each is mapped to where it shows in the project tree.
         /// </summary>
-        private static FileMappingItem[] CollectVirtualFiles(string solutionPath, ISolutionItem root)
+        private static FileMappingItem[] CollectVirtualFiles(string solutionPath, IEnumerable<ISolutionItem> items)
         {
             var virtualFiles = new List<FileMappingItem>();
 
-            foreach (ISolutionItem item in root.Items)
+            foreach (ISolutionItem item in items)
             {
                 switch (item.KindType)
                 {
                     case ProjectItemKind.PROJECT_FILE:
-                        if (!item.FilePath.StartsWith(solutionPath, StringComparison.OrdinalIgnoreCase))
+                        if (!item.FilePath.StartsWith(solutionPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
-                            // The parent path must start with solutionPath plus a separator. For
-                            // example, solution "C:\Sln", parent "C:\Sln\Proj\Lib" and item "a.cs"
-                            // give "Proj\Lib\a.cs".
-                            string virtualPath = Path.Combine(item.Parent.FilePath.Remove(0, solutionPath.Length+1), item.Name);
+                            // The parent path must be solutionPath or lie under it. For example,
+                            // solution "C:\Sln", parent "C:\Sln\Proj\Lib" and item "a.cs" give
+                            // "Proj\Lib\a.cs".
+                            string virtualPath = Path.Combine(item.Parent.FilePath, item.Name).Remove(0, solutionPath.Length+1);
                             var file = new FileMappingItem(solutionPath, virtualPath, item.FilePath);
                             virtualFiles.Add(file);
                         }
 
                         break;
                     case ProjectItemKind.MODEL_FOLDER:
-                        virtualFiles.AddRange(CollectVirtualFiles(solutionPath, item));
+                        virtualFiles.AddRange(CollectVirtualFiles(solutionPath, item.Items));
 
                         break;
                 }

@@ -43,20 +43,20 @@ namespace PluginDTE.SymLink.Tests
         }
 
         /// <summary>
-        /// Sln/Sln.sln with project Sln/Proj/Proj.csproj, which holds Inner.cs and links each of Shared/<name>
-        /// (written here) at Lib\<name>.
+        /// Sln/Sln.sln with project Sln/Proj/Proj.csproj, which holds Inner.cs and links each of SlnShared/<name>
+        /// (written here) at Lib\<name>. SlnShared is outside the solution folder, though its name starts alike.
         /// </summary>
         private string WriteSolution(params string[] names)
         {
             var projectFolder = Path.Combine(SolutionFolder, "Proj");
             Directory.CreateDirectory(Path.Combine(projectFolder, "Lib"));
-            Directory.CreateDirectory(Path.Combine(_root, "Shared"));
+            Directory.CreateDirectory(Path.Combine(_root, "SlnShared"));
             foreach (var name in names)
                 File.WriteAllText(Target(name), name);
             File.WriteAllText(Path.Combine(projectFolder, "Inner.cs"), "");
 
             File.WriteAllText(Path.Combine(projectFolder, "Proj.csproj"), "<Project><ItemGroup><Compile Include=\"Inner.cs\" />"
-                + String.Concat(names.Select(n => $"<Compile Include=\"..\\..\\Shared\\{n}\" Link=\"Lib\\{n}\" />"))
+                + String.Concat(names.Select(n => $"<Compile Include=\"..\\..\\SlnShared\\{n}\" Link=\"Lib\\{n}\" />"))
                 + "</ItemGroup></Project>");
             var sln = Path.Combine(SolutionFolder, "Sln.sln");
             File.WriteAllText(sln, "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Proj\", \"Proj\\Proj.csproj\", \"{11111111-1111-1111-1111-111111111111}\"\r\nEndProject\r\n");
@@ -74,7 +74,7 @@ namespace PluginDTE.SymLink.Tests
 
         private string Target(string name)
         {
-            return Path.Combine(_root, "Shared", name);
+            return Path.Combine(_root, "SlnShared", name);
         }
 
         private string Destination(string name)
@@ -140,9 +140,13 @@ namespace PluginDTE.SymLink.Tests
             host.OpenSolution(WriteSolution());
             Assert.False(DialogShown());
 
-            host.OpenSolution(WriteSolution("a.cs", "b.cs"));
+            var sln = WriteSolution("a.cs", "b.cs");
+            // b.cs shows at the project's root.
+            var project = Path.Combine(SolutionFolder, "Proj", "Proj.csproj");
+            File.WriteAllText(project, File.ReadAllText(project).Replace("Link=\"Lib\\b.cs\"", "Link=\"b.cs\""));
+            host.OpenSolution(sln);
             var rows = Rows(plugin.SelectDialog).Items.Cast<ListViewItem>();
-            Assert.Equal(new[] { Path.Combine("Proj", "Lib", "a.cs"), Path.Combine("Proj", "Lib", "b.cs") }, rows.Select(r => r.Text));
+            Assert.Equal(new[] { Path.Combine("Proj", "Lib", "a.cs"), Path.Combine("Proj", "b.cs") }, rows.Select(r => r.Text));
             Assert.Equal(new[] { Target("a.cs"), Target("b.cs") }, rows.Select(r => r.SubItems[2].Text));
         }
 
@@ -151,12 +155,12 @@ namespace PluginDTE.SymLink.Tests
         {
             var (host, _) = Load();
             var sln = WriteSolution();
-            var outside = Path.Combine(_root, "Outside");
+            var outside = Path.Combine(_root, "SlnOutside");
             Directory.CreateDirectory(outside);
             File.WriteAllText(Path.Combine(outside, "Outside.csproj"),
                 "<Project><ItemGroup><Compile Include=\"..\\Shared\\x.cs\" Link=\"Lib\\x.cs\" /></ItemGroup></Project>");
             File.AppendAllText(sln, "Project(\"{2150E333-8FDC-42A3-9474-1A3956D46DE8}\") = \"Items\", \"Items\", \"{22222222-2222-2222-2222-222222222222}\"\r\nEndProject\r\n"
-                + "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Outside\", \"..\\Outside\\Outside.csproj\", \"{33333333-3333-3333-3333-333333333333}\"\r\nEndProject\r\n");
+                + "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Outside\", \"..\\SlnOutside\\Outside.csproj\", \"{33333333-3333-3333-3333-333333333333}\"\r\nEndProject\r\n");
 
             host.OpenSolution(sln);
             Assert.False(DialogShown());
