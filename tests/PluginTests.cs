@@ -117,7 +117,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J1_ConnectAndDisconnect()
+        public void ConnectAndDisconnect()
         {
             Assert.Throws<ArgumentNullException>(() => new Plugin(null));
             var (host, plugin) = Load();
@@ -134,7 +134,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J2_ListsExternalFilesAtTheirTreePath()
+        public void ListsExternalFilesAtTheirTreePath()
         {
             var (host, plugin) = Load();
             host.OpenSolution(WriteSolution());
@@ -168,7 +168,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J3_DialogShowsRowsModeless()
+        public void DialogShowsRowsModeless()
         {
             var (host, plugin) = Load();
             host.OpenSolution(WriteMixedSolution());
@@ -220,7 +220,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J4_SymLink()
+        public void OkMakesSymLinks()
         {
             var (host, plugin) = Load();
             host.OpenSolution(WriteSolution("a.cs", "b.cs"));
@@ -234,7 +234,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J5_HardLink()
+        public void OkMakesHardLinks()
         {
             var (host, plugin) = Load();
             host.OpenSolution(WriteSolution("a.cs"));
@@ -246,7 +246,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J6_CopyAndExistingDestinationIsTraced()
+        public void CopyAndExistingDestinationIsTraced()
         {
             var (host, plugin) = Load();
             var sln = WriteSolution("a.cs", "b.cs");
@@ -266,7 +266,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J7_FailedLinkIsTracedAndLaterRowsLeftAlone()
+        public void FailedLinkIsTracedAndLaterRowsLeftAlone()
         {
             var (host, plugin) = Load();
             var sln = WriteSolution("a.cs", "b.cs");
@@ -280,7 +280,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J8_ChosenActionIsRememberedForTheNextLoad()
+        public void ChosenActionIsRememberedForTheNextLoad()
         {
             var (host, plugin) = Load();
             var sln = WriteSolution("a.cs");
@@ -297,7 +297,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J9_DisableForSolution()
+        public void DisableForSolution()
         {
             var (host, plugin) = Load();
             var sln = WriteSolution("a.cs");
@@ -316,7 +316,7 @@ namespace PluginDTE.SymLink.Tests
         }
 
         [Fact]
-        public void J10_CancelChangesNothingAndTheDialogIsReused()
+        public void CancelChangesNothingAndTheDialogIsReused()
         {
             var (host, plugin) = Load();
             host.OpenSolution(WriteSolution("a.cs"));
